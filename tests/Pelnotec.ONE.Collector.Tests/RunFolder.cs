@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace Pelnotec.ONE.Collector.Tests
+{
+    /// <summary>
+    /// A copy of the built run folder with its own Mono registry and event log, started in
+    /// console mode as a user would.
+    /// </summary>
+    internal sealed class RunFolder : IDisposable
+    {
+        public static readonly string RepoRoot = FindRepoRoot();
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "one-run-" + Guid.NewGuid().ToString("N"));
+
+        public RunFolder()
+        {
+            CopyFolder(Path.Combine(RepoRoot, "bin"), Dir);
+        }
+
+        public string this[params string[] parts] => Path.Combine(new[] { Dir }.Concat(parts).ToArray());
+
+        public string Write(string relativePath, string text)
+        {
+            var path = this[relativePath];
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        public void Setting(string key, string value)
+        {
+            var configFile = this["Pelnotec.ONE.Collector.Service.exe.config"];
+            var config = XDocument.Load(configFile);
+            config.Descendants("add").Single(x => (string)x.Attribute("key") == key).SetAttributeValue("value", value);
+            config.Save(configFile);
+        }
+
+        /// <summary>
+        /// Creates the service's registry key, below which the per-plug-in values are written.
+        /// </summary>
+        public void CreateServiceKey()
+        {
+            Directory.CreateDirectory(this["registry", "LocalMachine", "software", "pelnotec", "pelnotec one collector service"]);
+        }
+
+        /// <summary>
+        /// Runs the exe with "-run" and the arguments, presses Enter once all the given texts have
+        /// been printed, and returns the whole output.
+        /// </summary>
+        public string Run(string arguments, params string[] waitFor)
+        {
+            var startInfo = new ProcessStartInfo("mono", $"Pelnotec.ONE.Collector.Service.exe -run {arguments}")
+            {
+                WorkingDirectory = Dir,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = this["registry"];
+            startInfo.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + this["eventlog"];
+
+            var output = new StringBuilder();
+            using (var process = new Process { StartInfo = startInfo })
+            {
+                process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+
+                var watch = Stopwatch.StartNew();
+                while (watch.Elapsed < TimeSpan.FromSeconds(90) && !waitFor.All(x => Output(output).Contains(x)))
+                {
+                    Thread.Sleep(100);
+                }
+
+                process.StandardInput.WriteLine();
+                if (!process.WaitForExit(30000))
+                {
+                    process.Kill();
+                }
+                process.WaitForExit();
+            }
+
+            return Output(output);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+
+        private static string Output(StringBuilder output)
+        {
+            lock (output) return output.ToString();
+        }
+
+        private static void CopyFolder(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+            foreach (var folder in Directory.GetDirectories(from))
+                CopyFolder(folder, Path.Combine(to, Path.GetFileName(folder)));
+        }
+
+        private static string FindRepoRoot()
+        {
+            var dir = Path.GetDirectoryName(new Uri(typeof(RunFolder).Assembly.CodeBase).LocalPath);
+            while (!File.Exists(Path.Combine(dir, "PelnotecONECollector.slnx")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+}
