@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -56,30 +58,15 @@ namespace Pelnotec.ONE.Collector.Tests
         {
             var startInfo = new ProcessStartInfo("mono", $"Pelnotec.ONE.Collector.Service.exe -run {arguments}")
             {
-                WorkingDirectory = Dir,
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                WorkingDirectory = Dir
             };
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = this["registry"];
             startInfo.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + this["eventlog"];
 
             var output = new StringBuilder();
-            using (var process = new Process { StartInfo = startInfo })
+            using (var process = Start(startInfo, output))
             {
-                process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-                process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-                process.Start();
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-
-                var watch = Stopwatch.StartNew();
-                while (watch.Elapsed < TimeSpan.FromSeconds(90) && !waitFor.All(x => Output(output).Contains(x)))
-                {
-                    Thread.Sleep(100);
-                }
-
+                WaitFor(output, waitFor);
                 process.StandardInput.WriteLine();
                 if (!process.WaitForExit(30000))
                 {
@@ -96,9 +83,33 @@ namespace Pelnotec.ONE.Collector.Tests
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
 
-        private static string Output(StringBuilder output)
+        public static string Output(StringBuilder output)
         {
             lock (output) return output.ToString();
+        }
+
+        public static Process Start(ProcessStartInfo startInfo, StringBuilder output)
+        {
+            startInfo.UseShellExecute = false;
+            startInfo.RedirectStandardInput = true;
+            startInfo.RedirectStandardOutput = true;
+            startInfo.RedirectStandardError = true;
+            var process = new Process { StartInfo = startInfo };
+            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.Start();
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        public static void WaitFor(StringBuilder output, params string[] texts)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(90) && !texts.All(x => Output(output).Contains(x)))
+            {
+                Thread.Sleep(100);
+            }
         }
 
         private static void CopyFolder(string from, string to)
@@ -116,6 +127,34 @@ namespace Pelnotec.ONE.Collector.Tests
             while (!File.Exists(Path.Combine(dir, "PelnotecONECollector.slnx")))
                 dir = Path.GetDirectoryName(dir);
             return dir;
+        }
+    }
+
+    /// <summary>
+    /// The ONE stand-in from the run folder, listening on a free loopback port.
+    /// </summary>
+    internal sealed class OneCloud : IDisposable
+    {
+        public readonly string Address;
+        private readonly StringBuilder _output = new StringBuilder();
+        private readonly Process _process;
+
+        public OneCloud()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Address = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+            listener.Stop();
+            _process = RunFolder.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(RunFolder.RepoRoot, "bin", "OneCloud", "OneCloud.exe")}\" {Address}"), _output);
+            RunFolder.WaitFor(_output, "listening");
+        }
+
+        public string Output => RunFolder.Output(_output);
+
+        public void Dispose()
+        {
+            _process.Kill();
+            _process.Dispose();
         }
     }
 }
