@@ -70,6 +70,12 @@ namespace Pelnotec.ONE.Cloud
             else if (method == "POST" && path == "/api/v2/cards")
             {
                 var card = JObject.Parse(body);
+                if (string.IsNullOrWhiteSpace((string)card["CardId"]))
+                {
+                    answer = "a card needs a CardId";
+                    return 400;
+                }
+
                 Cards.Add(card);
                 var sendTo = card["SendTo"] as JArray ?? new JArray();
                 answer = $"card {card["CardId"]} action {card["ActionType"]} to {sendTo.Count}: {string.Join(" ; ", sendTo.Select(x => x["Email"]))}";

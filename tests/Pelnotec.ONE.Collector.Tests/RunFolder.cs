@@ -52,9 +52,14 @@ namespace Pelnotec.ONE.Collector.Tests
 
         /// <summary>
         /// Runs the exe with "-run" and the arguments, presses Enter once all the given texts have
-        /// been printed, and returns the whole output.
+        /// been printed (or done holds), and returns the whole output.
         /// </summary>
         public string Run(string arguments, params string[] waitFor)
+        {
+            return Run(arguments, output => waitFor.All(output.Contains));
+        }
+
+        public string Run(string arguments, Func<string, bool> done)
         {
             var startInfo = new ProcessStartInfo("mono", $"Pelnotec.ONE.Collector.Service.exe -run {arguments}")
             {
@@ -66,7 +71,7 @@ namespace Pelnotec.ONE.Collector.Tests
             var output = new StringBuilder();
             using (var process = Start(startInfo, output))
             {
-                WaitFor(output, waitFor);
+                WaitFor(output, done);
                 process.StandardInput.WriteLine();
                 if (!process.WaitForExit(30000))
                 {
@@ -103,10 +108,10 @@ namespace Pelnotec.ONE.Collector.Tests
             return process;
         }
 
-        public static void WaitFor(StringBuilder output, params string[] texts)
+        public static void WaitFor(StringBuilder output, Func<string, bool> done)
         {
             var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < TimeSpan.FromSeconds(90) && !texts.All(x => Output(output).Contains(x)))
+            while (watch.Elapsed < TimeSpan.FromSeconds(90) && !done(Output(output)))
             {
                 Thread.Sleep(100);
             }
@@ -146,7 +151,7 @@ namespace Pelnotec.ONE.Collector.Tests
             Address = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
             listener.Stop();
             _process = RunFolder.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(RunFolder.RepoRoot, "bin", "OneCloud", "OneCloud.exe")}\" {Address}"), _output);
-            RunFolder.WaitFor(_output, "listening");
+            RunFolder.WaitFor(_output, x => x.Contains("listening"));
         }
 
         public string Output => RunFolder.Output(_output);
