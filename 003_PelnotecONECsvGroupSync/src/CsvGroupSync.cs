@@ -182,16 +182,17 @@ namespace Pelnotec.ONE.CsvGroupSync
                         }
                     }
                 }
-
-                // Cards go only to users in the chunk just uploaded, because importUsersFile now
-                // points at the backup holding that chunk.
-                SendWelcomeCards(path, importUsersFile);
             }
             catch (Exception ex)
             {
                 _logger.Log(ex.ToString(), EventLogEntryType.Error);
                 RenameFilesToShowError(groupsFile, groupmembersFile, deleteUsersFile, importUsersFile, updateUsersRolesFile);
+                return;
             }
+
+            // Cards go only to users in the chunk just uploaded, because importUsersFile now
+            // points at the backup holding that chunk.
+            SendWelcomeCards(path, importUsersFile);
         }
 
 
@@ -275,6 +276,7 @@ namespace Pelnotec.ONE.CsvGroupSync
                 var publisher = new Publisher(Configuration.CompanyPassword, Configuration.CompanyId, Configuration.EnvironmentName);
                 var json = File.ReadAllText(cardFile);
                 var cardRouting = JsonConvert.DeserializeObject<CardRouting>(json);
+                var cardId = cardRouting.CardId;
 
                 // Recipients are sent in batches of at most 100 per publish call.
                 foreach (IEnumerable<SimplePerson> upnBatch in Batch(newUsers, 100))
@@ -284,7 +286,7 @@ namespace Pelnotec.ONE.CsvGroupSync
                     cardRouting.SendTo = currentBatch;
                     cardRouting.CardDate = DateTime.UtcNow;
                     cardRouting.ActionType = CardActionType.Action1;
-                    cardRouting.CardId = cardRouting.CardId.Replace("{newid}", Guid.NewGuid().ToString());
+                    cardRouting.CardId = cardId.Replace("{newid}", Guid.NewGuid().ToString());
                     publisher.PublishCard(cardRouting);
                 }
             }

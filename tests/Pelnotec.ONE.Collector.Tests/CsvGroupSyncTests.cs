@@ -42,6 +42,7 @@ namespace Pelnotec.ONE.Collector.Tests
                 Assert.Contains("to 50: user201@example.com", cards[2]);
                 Assert.DoesNotContain("Email", cards[0]);
                 Assert.DoesNotContain("{newid}", cards[0]);
+                Assert.Equal(3, cards.Select(x => x.Split(' ')[5]).Distinct().Count());
             }
         }
 
