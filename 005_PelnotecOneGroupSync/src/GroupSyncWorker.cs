@@ -50,11 +50,13 @@ namespace Pelnotec.One.GroupSync
             // Computed once so every reader sees the same forced or unforced decision for this
             // run.
             var forcefullGroupSync = IsGroupSyncForced();
+            // Read once, so every reader looks back over the same window.
+            var lastTaskRun = Configuration.GetLastTaskRunDateTime(this);
 
             foreach (var userReader in _userReaders)
             {
                 SyncGroups(userReader, forcefullGroupSync);
-                DeleteUsers(userReader);
+                DeleteUsers(userReader, lastTaskRun);
                 CleanGroups(userReader);
             }
 
@@ -74,7 +76,7 @@ namespace Pelnotec.One.GroupSync
             WriteSyncSettings();
         }
 
-        private void DeleteUsers(IUserReader userReader)
+        private void DeleteUsers(IUserReader userReader, DateTime lastTaskRun)
         {
             try
             {
@@ -82,7 +84,7 @@ namespace Pelnotec.One.GroupSync
 
                 // Users changed since the last task run; the timestamp is moved to now only after
                 // the loop, so a failure before that retries the same window next run.
-                foreach (var email in userReader.GetEmailsForUsersToDelete(Configuration.GetLastTaskRunDateTime(this)))
+                foreach (var email in userReader.GetEmailsForUsersToDelete(lastTaskRun))
                 {
                     try
                     {
@@ -105,13 +107,13 @@ namespace Pelnotec.One.GroupSync
 
         private void CleanGroups(IUserReader userReader)
         {
-            // Opt-in only, because it deletes every cloud group whose id is not returned by this
+            // Opt-in only, because it deletes every cloud group whose id is not returned by any
             // reader's GetGroups.
             if (!Settings.CleanGroups) return;
 
             _logger.LogInfo($"Cleaning groups using : [{userReader.Name}], ID : [{userReader.Id}]");
 
-            var localGroups = userReader.GetGroups();
+            var localGroups = _userReaders.SelectMany(x => x.GetGroups()).ToArray();
 
             // Comparison is exact and case-sensitive. If GetCloudGroups fails it yields an empty
             // list, so nothing is deleted. ToArray takes a snapshot before the deletes start.
@@ -356,10 +358,16 @@ namespace Pelnotec.One.GroupSync
 
 
         /// <summary>
-        /// Not guarded by TestMode; failures are logged and the next group continues.
+        /// Failures are logged and the next group continues.
         /// </summary>
         private void DeleteGroupFromCloud(string externalId)
         {
+            if (Settings.TestMode)
+            {
+                _logger.LogInfo($"DeleteGroupFromCloud: TEST MODE ONLY - would delete group {externalId}");
+                return;
+            }
+
             try
             {
                 using (var client = new WebClient())

@@ -82,6 +82,24 @@ namespace Pelnotec.ONE.Collector.Tests
         }
 
         [Fact]
+        public void EveryReaderDeletesTheUsersDeletedSinceTheLastRun()
+        {
+            using (var cloud = new OneCloud())
+            using (var run = new RunFolder())
+            {
+                run.Setting("ENVIRONMENTNAME", cloud.Address);
+                run.CreateServiceKey();
+                // A second reader plug-in: the same reader under another file name.
+                File.Copy(run["Tasks", "UserReaders", "JsonDirectory.UserReader.dll"], run["Tasks", "UserReaders", "Second.UserReader.dll"]);
+                WriteDirectory(run, "", "{ \"Email\": \"ann@example.com\", \"DeletedAt\": \"2026-01-05T00:00:00Z\" }");
+
+                Sync(run);
+
+                Assert.Equal(2, Calls(cloud, "DELETE /api/v2/groupsync/user/ann@example.com"));
+            }
+        }
+
+        [Fact]
         public void ForcedSyncIsResetAfterTheRunAndTheFilterKeepsOneGroup()
         {
             using (var cloud = new OneCloud())
@@ -148,8 +166,10 @@ namespace Pelnotec.ONE.Collector.Tests
                 WriteDirectory(run, TwoGroups);
                 Sync(run);
                 WriteDirectory(run, TwoGroups.Substring(0, TwoGroups.IndexOf("},") + 1));
+                Sync(run, x => { x["CleanGroups"] = true; x["TestMode"] = true; });
+                Assert.DoesNotContain("DELETE", cloud.Output);
 
-                var settings = Sync(run, x => x["CleanGroups"] = true);
+                var settings = Sync(run, x => { x["CleanGroups"] = true; x["TestMode"] = false; });
 
                 Assert.Contains("GET /api/v2/groupsync/external/groups -> 200 [\"g1\",\"g2\"]", cloud.Output);
                 Assert.Contains("DELETE /api/v2/groupsync/external/g2 -> 200 group g2 deleted", cloud.Output);
