@@ -52,12 +52,20 @@ namespace Pelnotec.One.GroupSync
             var forcefullGroupSync = IsGroupSyncForced();
             // Read once, so every reader looks back over the same window.
             var lastTaskRun = Configuration.GetLastTaskRunDateTime(this);
+            var usersDeleted = _userReaders.Any();
 
             foreach (var userReader in _userReaders)
             {
                 SyncGroups(userReader, forcefullGroupSync);
-                DeleteUsers(userReader, lastTaskRun);
+                usersDeleted &= DeleteUsers(userReader, lastTaskRun);
                 CleanGroups(userReader);
+            }
+
+            // Moved to now only when there are readers and every one found its users to delete,
+            // so a reader that failed retries the same window next run.
+            if (usersDeleted)
+            {
+                Configuration.SetLastTaskRunDateTimeToNow(this);
             }
 
             Settings.LastGroupSyncEnd = DateTime.Now;
@@ -76,14 +84,14 @@ namespace Pelnotec.One.GroupSync
             WriteSyncSettings();
         }
 
-        private void DeleteUsers(IUserReader userReader, DateTime lastTaskRun)
+        private bool DeleteUsers(IUserReader userReader, DateTime lastTaskRun)
         {
             try
             {
                 _logger.LogInfo($"Finding users to delete using: [{userReader.Name}], ID : [{userReader.Id}]");
 
-                // Users changed since the last task run; the timestamp is moved to now only after
-                // the loop, so a failure before that retries the same window next run.
+                // Users changed since the last task run; Sync moves the timestamp to now only when
+                // no reader failed here, so a failure retries the same window next run.
                 foreach (var email in userReader.GetEmailsForUsersToDelete(lastTaskRun))
                 {
                     try
@@ -97,11 +105,12 @@ namespace Pelnotec.One.GroupSync
 
                 }
 
-                Configuration.SetLastTaskRunDateTimeToNow(this);
+                return true;
             }
             catch (Exception ex)
             {
                 _logger.LogException(ex, $"Delete users failed. [{userReader.Name}], ID : [{userReader.Id}]");
+                return false;
             }
         }
 
