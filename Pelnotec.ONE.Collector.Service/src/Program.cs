@@ -68,15 +68,15 @@ namespace Pelnotec.ONE.Collector.Service
             Console.WriteLine("Initializing Collector service... please standby... ");
             Console.WriteLine();
 
-            var txt = new PelnotecONECollectorService();
+            var service = new PelnotecONECollectorService();
 
             if (args.Length > 0)
             {
-                txt.StartSingle(args[0]);
+                service.StartSingle(args[0]);
             }
             else
             {
-                txt.StartService();
+                service.StartService();
             }
             Console.WriteLine("Collector initialization complete. ");
             Console.WriteLine();
@@ -89,7 +89,7 @@ namespace Pelnotec.ONE.Collector.Service
             Console.ReadLine();
             // ServiceBase.Stop calls OnStop, so console mode stops and logs the same way the
             // control manager would, even after a single run.
-            txt.Stop();
+            service.Stop();
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Pelnotec.ONE.Collector
     /// </summary>
     public static class Configuration
     {
-        private const string ConfigKey = "LastRun";
+        private const string LastRunKey = "LastRun";
         private const string NameKey = "Name";
         private const string DisplayNameKey = "DisplayName";
         private const string BaseKey = "SOFTWARE";
@@ -37,7 +37,7 @@ namespace Pelnotec.ONE.Collector
         {
             // The round-trip "o" format keeps the UTC kind so GetLastRunDateTime can parse it back
             // exactly.
-            collector.WriteCollectorValue(ConfigKey, DateTime.UtcNow.ToString("o"));
+            collector.WriteCollectorValue(LastRunKey, DateTime.UtcNow.ToString("o"));
         }
 
         public static DateTime GetLastTaskRunDateTime(this ITask task)
@@ -47,18 +47,18 @@ namespace Pelnotec.ONE.Collector
 
         public static void SetLastTaskRunDateTimeToNow(this ITask task)
         {
-            task.WriteTaskValue(ConfigKey, DateTime.UtcNow.ToString("o"));
+            task.WriteTaskValue(LastRunKey, DateTime.UtcNow.ToString("o"));
         }
 
         public static DateTime GetLastRunDateTime(string id)
         {
-            var lastUpdateString = GetValue(ConfigKey, id);
+            var lastUpdateString = GetValue(LastRunKey, id);
             // RoundtripKind keeps the Kind from the stored string, so a value written as UTC comes
             // back as UTC.
             var isDate = DateTime.TryParse(lastUpdateString, 
                                         null, 
                                         System.Globalization.DateTimeStyles.RoundtripKind, 
-                                        out var lastProjectDateTime
+                                        out var lastRunDateTime
                                         );
 
             // A missing or unparsable value counts as a run five years ago, so a first run looks
@@ -68,7 +68,7 @@ namespace Pelnotec.ONE.Collector
                 return DateTime.UtcNow.AddYears(-5);
             }
 
-            return lastProjectDateTime;
+            return lastRunDateTime;
         }
 
         public static void WriteTaskValue(this ITask task, string key, string value)
@@ -251,9 +251,9 @@ namespace Pelnotec.ONE.Collector
 
             // Check Registry
             var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            var key32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+            var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
 
-            var baseKey = key32.OpenSubKey(BaseKey);
+            var baseKey = localMachineKey.OpenSubKey(BaseKey);
             baseKey = baseKey?.OpenSubKey(ApplicationKey);
             baseKey = baseKey?.OpenSubKey(CollectorKey);
 
@@ -308,19 +308,19 @@ namespace Pelnotec.ONE.Collector
         static void WriteValue(string key, string value, string subKey = null)
         {
             var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            var rootSoftWareKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+            var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
 
             // The base, application and service keys must already exist; only the per-Id subkey is
             // created, and the write is silently skipped if any parent is missing.
-            var keyOutlookPath = rootSoftWareKey.OpenSubKey(BaseKey, true);
-            keyOutlookPath = keyOutlookPath?.OpenSubKey(ApplicationKey, true);
-            keyOutlookPath = keyOutlookPath?.OpenSubKey(CollectorKey, true);
+            var baseKey = localMachineKey.OpenSubKey(BaseKey, true);
+            baseKey = baseKey?.OpenSubKey(ApplicationKey, true);
+            baseKey = baseKey?.OpenSubKey(CollectorKey, true);
             if (!string.IsNullOrWhiteSpace(subKey))
             {
-                keyOutlookPath = keyOutlookPath?.CreateSubKey(subKey);
+                baseKey = baseKey?.CreateSubKey(subKey);
             }
 
-            keyOutlookPath?.SetValue(key, value);
+            baseKey?.SetValue(key, value);
         }
     }
 }

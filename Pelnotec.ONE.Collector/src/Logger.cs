@@ -22,9 +22,9 @@ namespace Pelnotec.ONE.Collector
                 InitLogging();
         }
 
-        public void LogInfo(string mesage)
+        public void LogInfo(string message)
         {
-            Log(mesage, EventLogEntryType.Information);
+            Log(message, EventLogEntryType.Information);
         }
 
         public void Log(string message, EventLogEntryType logType)

@@ -40,13 +40,13 @@ namespace Pelnotec.ONE.Collector
 
         private void LoadTasks()
         {
-            var collectorsFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Tasks");
-            _logger.Log($"Loading tasks at : {collectorsFolder}  ...", EventLogEntryType.Information);
+            var tasksFolder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Tasks");
+            _logger.Log($"Loading tasks at : {tasksFolder}  ...", EventLogEntryType.Information);
 
             try
             {
                 // Only files ending in ".Task.dll" are scanned.
-                var directoryCatalog = new DirectoryCatalog(collectorsFolder,
+                var directoryCatalog = new DirectoryCatalog(tasksFolder,
                     "*.Task.dll");
                 var container = new CompositionContainer(directoryCatalog);
                 container.ComposeParts(this);
