@@ -11,9 +11,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using HttpContent = System.Net.Http.HttpContent;
-using HttpMethod = System.Net.Http.HttpMethod;
-using HttpResponseMessage = System.Net.Http.HttpResponseMessage;
 
 namespace Pelnotec.ONE.CsvGroupSync
 {
@@ -27,7 +24,7 @@ namespace Pelnotec.ONE.CsvGroupSync
         public string DisplayName => @"Pelnotec ONE CSV Group Sync";
         public string Name => GetType().Assembly.GetName().Name;
 
-        private readonly Logger _logger = new Collector.Logger("ONE CSV Group Sync");
+        private readonly Logger _logger = new Logger("ONE CSV Group Sync");
 
         /// <summary>
         /// Settings are re-read on every call. A null FilesPath, including when there is no

@@ -44,7 +44,7 @@ namespace Pelnotec.One.GroupSync
         private void Sync()
         {
             if (_userReaders == null) return;
-            Settings = GetSynchSettings();
+            Settings = GetSyncSettings();
             Settings.LastGroupSyncStart = DateTime.Now;
 
             // Computed once so every reader sees the same forced or unforced decision for this
@@ -234,7 +234,7 @@ namespace Pelnotec.One.GroupSync
             try
             {
                 _logger.LogInfo($"SyncGroup: Syncing group {group.Name}");
-                var emails = userReader.GetAllEmailsForGroup(@group);
+                var emails = userReader.GetAllEmailsForGroup(group);
                 // SyncDate falls back to now when the reader gives no timestamp, so the cloud
                 // stores a date for the group.
                 var payload = new
@@ -300,7 +300,7 @@ namespace Pelnotec.One.GroupSync
         /// <summary>
         /// Returns defaults (all flags false, no times) when the folder or the file is missing.
         /// </summary>
-        private GroupSyncSettings GetSynchSettings()
+        private GroupSyncSettings GetSyncSettings()
         {
             _logger.Log("Getting group sync settings ...", EventLogEntryType.Information);
             var thisFolder = Path.GetDirectoryName(GetType().Assembly.Location);
@@ -321,10 +321,10 @@ namespace Pelnotec.One.GroupSync
             var file = files[0];
             _logger.Log($"Found : {file}", EventLogEntryType.Information);
             var json = File.ReadAllText(file);
-            var includedDefintions = JsonConvert.DeserializeObject<GroupSyncSettings>(json);
+            var groupSyncSettings = JsonConvert.DeserializeObject<GroupSyncSettings>(json);
             _logger.Log("Done loading file cleaner definitions", EventLogEntryType.Information);
 
-            return includedDefintions;
+            return groupSyncSettings;
         }
 
         private void LogSyncPayload(string externalId, string json)
@@ -465,22 +465,22 @@ namespace Pelnotec.One.GroupSync
             try
             {
                 // Only files ending in ".UserReader.dll" are scanned for IUserReader exports.
-                var directorySearch = new DirectoryCatalog(userReaderFolder, "*.UserReader.dll");
+                var directoryCatalog = new DirectoryCatalog(userReaderFolder, "*.UserReader.dll");
 
                 // DisableSilentRejection makes composition errors throw instead of dropping the
                 // failing parts silently.
-                var batch = new CompositionContainer(directorySearch, CompositionOptions.DisableSilentRejection); 
+                var container = new CompositionContainer(directoryCatalog, CompositionOptions.DisableSilentRejection); 
                 
-                batch.ComposeParts(this);
+                container.ComposeParts(this);
 
-                foreach (var loadedFile in directorySearch.LoadedFiles)
+                foreach (var loadedFile in directoryCatalog.LoadedFiles)
                     _logger.LogInfo($"Looked at [{loadedFile}] for UserReader");
 
                 if (_userReaders != null)
                     foreach (var userReader in _userReaders)
                         _logger.LogInfo($"Loaded UserReader : Id [{userReader.Id}] Name: [{userReader.Name}]");
 
-                if (directorySearch.LoadedFiles.Count == 0)
+                if (directoryCatalog.LoadedFiles.Count == 0)
                     _logger.LogWarning("LoadUserReaders: No UserReaders loaded");
             }
             catch (ReflectionTypeLoadException ex)
